@@ -379,6 +379,7 @@ namespace sBusDriver
                 UsbDevice.Exit();
                 IsDeviceConnected = false;
                 NeedToExitThread = true;
+                rxThread.Join();
                 return (ErrorStatus_En_t.Err_None);
             }
             catch
