@@ -473,6 +473,8 @@ namespace sBusDriver
                             }
                             byte[] buffer = new byte[e.Count];
                             Buffer.BlockCopy(e.Buffer, 0, buffer, 0, e.Count);
+                            // the row may still hold an earlier data frame: no id, dlc or data of its own
+                            Array.Clear(UsbRawBuffer, RowNum * USB_DATA_FRAME_LEN, USB_DATA_FRAME_LEN);
 
                             UsbRawBuffer[RowNum, CAN_CHANNEL_INDEX] = (byte)(buffer[2] & 0x0F);
 
