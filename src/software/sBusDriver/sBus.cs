@@ -379,7 +379,11 @@ namespace sBusDriver
                 UsbDevice.Exit();
                 IsDeviceConnected = false;
                 NeedToExitThread = true;
-                rxThread.Join();
+                // a receive callback that disconnects must not wait for its own thread
+                if (Thread.CurrentThread != rxThread)
+                {
+                    rxThread.Join();
+                }
                 return (ErrorStatus_En_t.Err_None);
             }
             catch
