@@ -37,7 +37,7 @@ namespace sBusGateway
         /// </summary>
         public void PutOnBus(UInt32 id, Byte[] data, Byte ide = 0, Boolean rtr = false)
         {
-            lock (this) Queue(id, ide, (Byte)data.Length, (Byte)((rtr ? 0x40 : 0x20) | 0x01), data, 0);
+            lock (this) Queue(id, ide, (Byte)data.Length, rtr, 0x01, data, 0);
         }
 
         /// <summary>
@@ -87,8 +87,7 @@ namespace sBusGateway
             else if (data[0] == 0x20 && data[1] == 0x02)
             {
                 // ide, id big-endian, dlc, flag, data bytes as the host sent them
-                Byte flag = (Byte)((data[8] == 0x40 ? 0x40 : 0x20) | 0x02);
-                Queue(BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(3)), data[2], data[7], flag, data, 9);
+                Queue(BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(3)), data[2], data[7], data[8] == 0x40, 0x02, data, 9);
             }
             else if (data[0] == 0x03 && data[1] == 0x01)
             {
@@ -117,7 +116,10 @@ namespace sBusGateway
             return answer;
         }
 
-        private void Queue(UInt32 id, Byte ide, Byte dlc, Byte flag, Byte[] data, Int32 dataStart)
+        /// <summary>
+        /// Queues a frame for the host while started; origin 0x01: seen from another node, 0x02: sent by the gateway.
+        /// </summary>
+        private void Queue(UInt32 id, Byte ide, Byte dlc, Boolean rtr, Byte origin, Byte[] data, Int32 dataStart)
         {
             if (!Started)
             {
@@ -133,7 +135,7 @@ namespace sBusGateway
             frame[8] = dlc;
             frame[9] = ide;
             BinaryPrimitives.WriteUInt32BigEndian(frame.AsSpan(10), id);
-            frame[14] = flag;
+            frame[14] = (Byte)((rtr ? 0x40 : 0x20) | origin);
             Array.Copy(data, dataStart, frame, 15, Math.Min(8, data.Length - dataStart));
             frames.Enqueue(frame);
         }
