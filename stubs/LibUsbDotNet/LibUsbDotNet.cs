@@ -48,9 +48,18 @@ namespace LibUsbDotNet.Main
         /// </summary>
         protected internal abstract IEnumerable<Byte[]> Answer(Byte[] data);
 
-        public void Open(out UsbDevice device)
+        /// <summary>
+        /// Set while a UsbDevice holds the device open: no one else can open it until it is closed.
+        /// </summary>
+        internal Boolean InUse { get; set; }
+
+        public Boolean Open(out UsbDevice device)
         {
-            device = new UsbDevice(this);
+            lock (this)
+            {
+                device = InUse ? null : new UsbDevice(this);
+                return device != null;
+            }
         }
 
         public void Unplug()
@@ -123,7 +132,7 @@ namespace LibUsbDotNet
         internal UsbDevice(UsbRegistry info)
         {
             Info = info;
-            IsOpen = true;
+            Info.InUse = IsOpen = true;
         }
 
         public static List<UsbRegistry> AllDevices
@@ -136,8 +145,14 @@ namespace LibUsbDotNet
 
         public static UsbDevice OpenUsbDevice(UsbDeviceFinder finder)
         {
-            UsbRegistry reg = AllDevices.Find(finder.Matches);
-            return reg == null ? null : new UsbDevice(reg);
+            foreach (UsbRegistry reg in AllDevices.FindAll(finder.Matches))
+            {
+                if (reg.Open(out UsbDevice device))
+                {
+                    return device;
+                }
+            }
+            return null;
         }
 
         /// <summary>
@@ -149,7 +164,13 @@ namespace LibUsbDotNet
 
         public void Close()
         {
-            IsOpen = false;
+            lock (Info)
+            {
+                if (IsOpen)
+                {
+                    Info.InUse = IsOpen = false;
+                }
+            }
         }
 
         public UsbEndpointWriter OpenEndpointWriter(WriteEndpointID id)
