@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using LibUsbDotNet;
 using sBusGateway;
 using Xunit;
 using static sBusDriver.sBus;
@@ -31,12 +32,16 @@ namespace sBusDriver.Tests
         [Fact]
         public void ConnectsBySerialInCanModeAtTheChosenBitrate()
         {
+            // another device, plugged in first, that another program holds open
+            Gateway unrelated = new Gateway(0x4321, 0x0001, "OTHER");
+            unrelated.Open(out UsbDevice held);
             using (Connected c = new Connected(sDrvSel_En_t.DRV_CAN, sCANBaudRate_En_t.CAN_BAUD_250))
             {
                 Assert.True(IsDeviceConnected);
                 Assert.True(c.Gateway.Started);
                 Assert.Equal(250, c.Gateway.BitrateKbps);
             }
+            unrelated.Unplug();
             Gateway other = new Gateway(Connected.VID, Connected.PID, "GW-2");
             Assert.Equal(ErrorStatus_En_t.Err_ResourceBusy,
                 ConnectDevice(sCANBaudRate_En_t.CAN_BAUD_250, Connected.VID, Connected.PID, "GW-3", sDrvSel_En_t.DRV_CAN));

@@ -256,7 +256,10 @@ namespace sBusDriver
                 foreach (LibUsbDotNet.Main.UsbRegistry regFound in UsbDevice.AllDevices)
                 {
                     UsbDevice tempDevice;
-                    regFound.Open(out tempDevice);
+                    if (regFound.Vid != vid || regFound.Pid != pid || !regFound.Open(out tempDevice))
+                    {
+                        continue;
+                    }
                     if (serial_num.Equals(tempDevice.Info.SerialString))
                     {
                         MyUsbDevice = tempDevice;
