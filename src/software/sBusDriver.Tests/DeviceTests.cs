@@ -55,6 +55,7 @@ namespace sBusDriver.Tests
             EnableProtocolMode();
             Assert.Equal(ErrorStatus_En_t.Err_None,
                 ConnectDevice(sCANBaudRate_En_t.CAN_BAUD_1000, Connected.VID, Connected.PID, sDrvSel_En_t.DRV_CAN));
+            Assert.True(gateway.Started);
             Assert.Equal(1000, gateway.BitrateKbps);
             DisconnectDevice();
             gateway.Unplug();

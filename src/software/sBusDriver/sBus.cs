@@ -346,7 +346,10 @@ namespace sBusDriver
                 IsDeviceConnected = true;
 
                 if (drvSel == sDrvSel_En_t.DRV_CAN)
+                {
+                    SendStart_Command();
                     ConfigureBaudrate(Buadrate);
+                }
 
                 NeedToExitThread = false;
                 rxThread = new Thread(RXThread);
