@@ -446,18 +446,18 @@ namespace sBusDriver
                                 }
 
                                 Byte[] tempBuffer = new byte[MAX_USB_BUF_LEN];
-                                Buffer.BlockCopy(e.Buffer, (int)USB_FRAME_HEADER_LEN, tempBuffer, 0, (int)(actual_len_s32));
+                                Buffer.BlockCopy(e.Buffer, USB_FRAME_HEADER_LEN, tempBuffer, 0, actual_len_s32);
 
                                 if (e.Count > (actual_len_s32 + USB_FRAME_HEADER_LEN))
                                 {
                                     if (actual_len_s32 + USB_FRAME_HEADER_LEN + USB_FRAME_HEADER_LEN <= e.Count)
                                     {
-                                        Int32 NumOfFrames2_s32 = e.Buffer[(Int32)(actual_len_s32 + USB_FRAME_HEADER_LEN + USB_FRAME_LEN_HB)] << 8 | e.Buffer[(Int32)(actual_len_s32 + USB_FRAME_HEADER_LEN + USB_FRAME_LEN_LB)];
+                                        Int32 NumOfFrames2_s32 = e.Buffer[actual_len_s32 + USB_FRAME_HEADER_LEN + USB_FRAME_LEN_HB] << 8 | e.Buffer[actual_len_s32 + USB_FRAME_HEADER_LEN + USB_FRAME_LEN_LB];
                                         Int32 actual_len2_s32 = NumOfFrames2_s32 * USB_DATA_FRAME_LEN;
                                         if (actual_len_s32 + USB_FRAME_HEADER_LEN + USB_FRAME_HEADER_LEN + actual_len2_s32 <= e.Count &&
                                             actual_len_s32 + actual_len2_s32 <= MAX_USB_BUF_LEN)
                                         {
-                                            Buffer.BlockCopy(e.Buffer, actual_len_s32 + (Int32)USB_FRAME_HEADER_LEN + (Int32)USB_FRAME_HEADER_LEN, tempBuffer, actual_len_s32, actual_len2_s32);
+                                            Buffer.BlockCopy(e.Buffer, actual_len_s32 + USB_FRAME_HEADER_LEN + USB_FRAME_HEADER_LEN, tempBuffer, actual_len_s32, actual_len2_s32);
                                             NumOfFrames_s32 = NumOfFrames_s32 + NumOfFrames2_s32;
                                         }
                                     }
@@ -811,9 +811,9 @@ namespace sBusDriver
 
             UsbData.Add(DATA_FRAME);
             UsbData.Add(PC_ID);
-            UsbData.Add(Convert.ToByte(CAN_message.ide));
+            UsbData.Add(CAN_message.ide);
             UsbData.AddRange(IdNew);
-            UsbData.Add(Convert.ToByte(CAN_message.dlc));
+            UsbData.Add(CAN_message.dlc);
             UsbData.Add(Convert.ToByte(CAN_message.rtr == 1 ? 0x40 : 0x00));
             UsbData.AddRange(BitConverter.GetBytes(CAN_message.data));
 
