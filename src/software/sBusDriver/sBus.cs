@@ -212,7 +212,6 @@ namespace sBusDriver
         public static ErrorStatus_En_t Get_Device_list(UInt16 vid, UInt16 pid, out List<string> serial_num, out UInt16 size)
         {
             serial_num = new List<string>();
-            List<UsbDevice> devList = new List<UsbDevice>();
             size = 0;
 
             foreach (LibUsbDotNet.Main.UsbRegistry regFound in UsbDevice.AllDevices)
@@ -224,7 +223,6 @@ namespace sBusDriver
                     {
                         regFound.Open(out tempDevice);
                         serial_num.Add(tempDevice.Info.SerialString);
-                        devList.Add(tempDevice);
                         tempDevice.Close();
                         size++;
                     }
@@ -481,20 +479,18 @@ namespace sBusDriver
                             {
                                 break;
                             }
-                            byte[] buffer = new byte[e.Count];
-                            Buffer.BlockCopy(e.Buffer, 0, buffer, 0, e.Count);
                             // the row may still hold an earlier data frame: no id, dlc or data of its own
                             Array.Clear(UsbRawBuffer, RowNum * USB_DATA_FRAME_LEN, USB_DATA_FRAME_LEN);
 
-                            UsbRawBuffer[RowNum, CAN_CHANNEL_INDEX] = (byte)(buffer[2] & 0x0F);
+                            UsbRawBuffer[RowNum, CAN_CHANNEL_INDEX] = (byte)(e.Buffer[2] & 0x0F);
 
-                            UsbRawBuffer[RowNum, CAN_FLAG_INDEX] = buffer[3];
+                            UsbRawBuffer[RowNum, CAN_FLAG_INDEX] = e.Buffer[3];
 
-                            UsbRawBuffer[RowNum, CAN_BUS_STATE_INDEX] = buffer[4];
+                            UsbRawBuffer[RowNum, CAN_BUS_STATE_INDEX] = e.Buffer[4];
 
-                            UsbRawBuffer[RowNum, CAN_RX_ERR_INDEX] = buffer[5];
+                            UsbRawBuffer[RowNum, CAN_RX_ERR_INDEX] = e.Buffer[5];
 
-                            UsbRawBuffer[RowNum, CAN_TX_ERR_INDEX] = buffer[6];
+                            UsbRawBuffer[RowNum, CAN_TX_ERR_INDEX] = e.Buffer[6];
                             // full data frame is filled now increment row number
                             RowNum = (RowNum + 1) % TOTAL_NUM_OF_FRAMES;
                             IsFrameRecieved = true;
@@ -590,44 +586,40 @@ namespace sBusDriver
         #region CAN Receive Callback Interface
         public static void RegisterRxCallBack(uint ID, sBus.DelegateCANDrvRxCallback RxCallbackFptr, uint can_channel = CAN_CHANNEL1)
         {
-            UInt32 lookupKey = ID;
-            if (DictCANDrvDelegates.ContainsKey(lookupKey))
+            if (DictCANDrvDelegates.ContainsKey(ID))
             {
-                DictCANDrvDelegates[lookupKey] = DictCANDrvDelegates[lookupKey] + new DelegateCANDrvRxCallback(RxCallbackFptr);
+                DictCANDrvDelegates[ID] = DictCANDrvDelegates[ID] + new DelegateCANDrvRxCallback(RxCallbackFptr);
             }
             else
             {
-                DictCANDrvDelegates.Add(lookupKey, new DelegateCANDrvRxCallback(RxCallbackFptr));
+                DictCANDrvDelegates.Add(ID, new DelegateCANDrvRxCallback(RxCallbackFptr));
             }
         }
 
         public static void RegisterUSBRxCallBack(uint StartOfFrame, sBus.DelegateUSBDrvRxCallback RxCallbackFptr) {
-            UInt32 lookupKey = StartOfFrame;
-            if (DictUSBDrvDelegates.ContainsKey(lookupKey))
+            if (DictUSBDrvDelegates.ContainsKey(StartOfFrame))
             {
-                DictUSBDrvDelegates[lookupKey] = DictUSBDrvDelegates[lookupKey] + new DelegateUSBDrvRxCallback(RxCallbackFptr);
+                DictUSBDrvDelegates[StartOfFrame] = DictUSBDrvDelegates[StartOfFrame] + new DelegateUSBDrvRxCallback(RxCallbackFptr);
             }
             else
             {
-                DictUSBDrvDelegates.Add(lookupKey, new DelegateUSBDrvRxCallback(RxCallbackFptr));
+                DictUSBDrvDelegates.Add(StartOfFrame, new DelegateUSBDrvRxCallback(RxCallbackFptr));
             }
         }
 
         public static void UnRegisterRxCallBack(uint ID, uint chNum)
         {
-            UInt32 lookupKey = ID;
-            if (DictCANDrvDelegates.ContainsKey(lookupKey))
+            if (DictCANDrvDelegates.ContainsKey(ID))
             {
-                DictCANDrvDelegates.Remove(lookupKey);
+                DictCANDrvDelegates.Remove(ID);
             }
         }
 
         public static void UnRegisterUSBRxCallBack(uint startByte)
         {
-            UInt32 lookupKey = startByte;
-            if (DictUSBDrvDelegates.ContainsKey(lookupKey))
+            if (DictUSBDrvDelegates.ContainsKey(startByte))
             {
-                DictUSBDrvDelegates.Remove(lookupKey);
+                DictUSBDrvDelegates.Remove(startByte);
             }
         }
 
@@ -676,8 +668,7 @@ namespace sBusDriver
             cmd[2] = START_FLAG;
             try
             {
-                ErrorCode ec = ErrorCode.None;
-                ec = writer.Write(cmd, 5000, out bytesWritten);
+                ErrorCode ec = writer.Write(cmd, 5000, out bytesWritten);
                 if (ec != ErrorCode.None)
                 {
                     return (ErrorStatus_En_t.Err_UnknownError);
@@ -703,8 +694,7 @@ namespace sBusDriver
 
             try
             {
-                ErrorCode ec = ErrorCode.None;
-                ec = writer.Write(cmd, 5000, out bytesWritten);
+                ErrorCode ec = writer.Write(cmd, 5000, out bytesWritten);
                 if (ec != ErrorCode.None)
                 {
                     return (ErrorStatus_En_t.Err_UnknownError);
@@ -730,8 +720,7 @@ namespace sBusDriver
             cmd[2] = (byte)baud;
             try
             {
-                ErrorCode ec = ErrorCode.None;
-                ec = writer.Write(cmd, 5000, out bytesWritten);
+                ErrorCode ec = writer.Write(cmd, 5000, out bytesWritten);
                 if (ec != ErrorCode.None)
                 {
                     return (ErrorStatus_En_t.Err_UnknownError);
@@ -754,8 +743,7 @@ namespace sBusDriver
 
             try
             {
-                ErrorCode ec = ErrorCode.None;
-                ec = writer.Write(cmd, 5000, out bytesWritten);
+                ErrorCode ec = writer.Write(cmd, 5000, out bytesWritten);
                 if (ec == ErrorCode.None)
                 {
                     Thread.Sleep(10);
@@ -782,8 +770,7 @@ namespace sBusDriver
             cmd[1] = GET_ERROR_COUNT;
             try
             {
-                ErrorCode ec = ErrorCode.None;
-                ec = writer.Write(cmd, 5000, out bytesWritten);
+                ErrorCode ec = writer.Write(cmd, 5000, out bytesWritten);
                 if (ec == ErrorCode.None)
                 {
                     Thread.Sleep(10);
@@ -819,8 +806,7 @@ namespace sBusDriver
 
             try
             {
-                ErrorCode ec = ErrorCode.None;
-                ec = writer.Write(UsbData.ToArray(), 5000, out bytesWritten);
+                ErrorCode ec = writer.Write(UsbData.ToArray(), 5000, out bytesWritten);
                 if (ec != ErrorCode.None)
                 {
                     return (ErrorStatus_En_t.Err_UnknownError);
@@ -838,8 +824,7 @@ namespace sBusDriver
             try
             {
                 Int32 bytesWritten;
-                ErrorCode ec = ErrorCode.None;
-                ec = writer.Write(data, 5000, out bytesWritten);
+                ErrorCode ec = writer.Write(data, 5000, out bytesWritten);
                 if (ec != ErrorCode.None)
                 {
                     return (ErrorStatus_En_t.Err_UnknownError);
