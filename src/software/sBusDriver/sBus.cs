@@ -95,7 +95,7 @@ namespace sBusDriver
         private readonly static object _LockObj = new object();
 
         private static byte[] UsbRespBuffer = new byte[4];
-        private static byte[] UsbRawRespBuffer = new byte[4096];
+        private static byte[] UsbRawRespBuffer = new byte[MAX_USB_BUF_LEN];
         private static byte[] GetFrameCmd = new byte[] { sBus.READ_CMD, 0x01 };
 
         /// <summary>
@@ -801,7 +801,7 @@ namespace sBusDriver
             UsbData.Add(CAN_message.ide);
             UsbData.AddRange(IdNew);
             UsbData.Add(CAN_message.dlc);
-            UsbData.Add(Convert.ToByte(CAN_message.rtr == 1 ? 0x40 : 0x00));
+            UsbData.Add(Convert.ToByte(CAN_message.rtr == 1 ? CAN_MSG_FLAG_REMOTE_FRAME : 0x00));
             UsbData.AddRange(BitConverter.GetBytes(CAN_message.data));
 
             try
